@@ -11,7 +11,6 @@ namespace RoR2
 {
     public enum BodyIndex
     {
-        None = -1
     }
 
     public class ResourceAvailability
