@@ -87,12 +87,12 @@ namespace Ripley
             
             // SkinDef.Awake is replaced by an empty hook while the skin is built, so the new
             // SkinDef runs no Awake logic at creation time; the hook is removed right after.
-            MethodInfo Default = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic);
-            HookEndpointManager.Add(Default, new Action<Action<SkinDef>, SkinDef>(Nothing));
+            MethodInfo skinDefAwake = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic);
+            HookEndpointManager.Add(skinDefAwake, new Action<Action<SkinDef>, SkinDef>(Nothing));
             AddLoaderBodyRipleyDefoSkin();
             // Remove must get a delegate for the same method as the one added, or the empty Awake
             // hook would stay in place for every later SkinDef.
-            HookEndpointManager.Remove(Default, new Action<Action<SkinDef>, SkinDef>(Nothing));
+            HookEndpointManager.Remove(skinDefAwake, new Action<Action<SkinDef>, SkinDef>(Nothing));
         }
         private static void AddLoaderBodyRipleyDefoSkin()
         {
